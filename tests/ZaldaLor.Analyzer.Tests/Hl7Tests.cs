@@ -8,7 +8,7 @@ public sealed class Hl7Tests
 {
     private const string Header = "MSH|^~\\&|BC-20S|Mindray|LIS|Lab|20261218101500||ORU^R01|MSG0001|Q|2.3.1\r";
 
-    private const string Result = Header
+    internal const string Result = Header
         + "PID|1||||Whole Blood\r"
         + "OBR|1||S-1001^BC|00001^Automated Count|||20261218101000\r"
         + "OBX|1|NM|6690-2^WBC^LN||6.2|10*9/L|4.0-10.0|N\r"

@@ -48,7 +48,7 @@ public sealed class BridgeEventStore
                     // an error.
                     return;
                 }
-                var events = ReadInternalAsync(cancellationToken).GetAwaiter().GetResult().ToList();
+                var events = ReadInternalAsync(cancellationToken, forAppend: true).GetAwaiter().GetResult().ToList();
                 events.Add(bridgeEvent);
                 if (events.Count > MaximumEvents)
                 {
@@ -77,7 +77,7 @@ public sealed class BridgeEventStore
         return (await ReadInternalAsync(cancellationToken)).TakeLast(maximum).ToArray();
     }
 
-    private async Task<IReadOnlyList<BridgeEvent>> ReadInternalAsync(CancellationToken cancellationToken)
+    private async Task<IReadOnlyList<BridgeEvent>> ReadInternalAsync(CancellationToken cancellationToken, bool forAppend = false)
     {
         if (!File.Exists(_paths.BridgeEventsFile))
         {
@@ -106,9 +106,10 @@ public sealed class BridgeEventStore
             // event.
             return Array.Empty<BridgeEvent>();
         }
-        catch (IOException)
+        catch (IOException) when (!forAppend)
         {
-            // Diagnostics are non-critical; a locking conflict yields no events.
+            // Diagnostics are non-critical; a locking conflict yields no events to a reader, while an
+            // append lets it surface rather than replace the history it could not read.
             return Array.Empty<BridgeEvent>();
         }
     }

@@ -33,14 +33,14 @@ public static class Hl7Acknowledgement
         // Any processing ID starting with "Q" is echoed as "Q"; everything else, including "T",
         // becomes "P".
         var processingMode = envelope.ProcessingId.StartsWith("Q", StringComparison.OrdinalIgnoreCase) ? "Q" : "P";
-        var message = string.IsNullOrWhiteSpace(safeErrorText)
+        var msa = string.IsNullOrWhiteSpace(safeErrorText)
             ? $"MSA|{acknowledgementCode}|{envelope.MessageControlId}"
             : $"MSA|{acknowledgementCode}|{envelope.MessageControlId}|{Sanitize(safeErrorText)}";
 
         // The trailing empty entry leaves the message ending in a carriage return after MSA.
         return string.Join(segmentSeparator, [
             $"MSH|^~\\&|{Sanitize(envelope.ReceivingApplication)}|{Sanitize(envelope.ReceivingFacility)}|{Sanitize(envelope.SendingApplication)}|{Sanitize(envelope.SendingFacility)}|{timestamp}||ACK^R01|{controlId}|{processingMode}|2.3.1||||||UNICODE",
-            message,
+            msa,
             string.Empty
         ]);
     }

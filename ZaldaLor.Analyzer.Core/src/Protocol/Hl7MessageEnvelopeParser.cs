@@ -11,13 +11,13 @@ public static class Hl7MessageEnvelopeParser
     public static Hl7MessageEnvelope Parse(ReadOnlySpan<byte> frame)
     {
         var content = Encoding.UTF8.GetString(frame);
-        var message = content
+        var msh = content
             .Split('\r', StringSplitOptions.RemoveEmptyEntries)
             .FirstOrDefault(segment => segment.StartsWith("MSH|", StringComparison.Ordinal))
             ?? throw new InvalidDataException("The HL7 message does not include MSH.");
         // The field separator is consumed by the split, so index 9 here is MSH-10 (control ID), 10
         // is MSH-11 (processing ID) and 2 to 5 are MSH-3 to MSH-6.
-        var fields = message.Split('|');
+        var fields = msh.Split('|');
 
         return new Hl7MessageEnvelope(
             Require(Get(fields, 9), "HL7 message control ID"),

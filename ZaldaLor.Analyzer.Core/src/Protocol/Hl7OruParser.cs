@@ -88,8 +88,8 @@ public sealed class Hl7OruParser
             }
 
             var pid = FindSegment(segments, "PID");
-            // PID-5 is kept as the sample type.
-            var sampleType = pid is null ? null : EmptyToNull(GetField(SplitFields(pid), 5));
+            // PID-5 is the patient name.
+            var patientName = pid is null ? null : EmptyToNull(GetField(SplitFields(pid), 5));
             // Uses OBR-7, falling back to OBR-22; an unparseable time becomes null and does not
             // fail the parse.
             var obrTime = ParseHl7DateTime(FirstNonEmpty(GetField(orderFields, 7), GetField(orderFields, 22)));
@@ -102,13 +102,13 @@ public sealed class Hl7OruParser
                 sampleId.Trim(),
                 obrTime,
                 observations,
-                sampleType,
+                patientName,
                 null,
                 null,
                 "1.0.0",
                 null,
                 false);
-            return new AnalyzerParseResult(result, sampleType, envelope);
+            return new AnalyzerParseResult(result, patientName, envelope);
         }
         finally
         {

@@ -102,12 +102,7 @@ public sealed class Hl7OruParser
                 sampleId.Trim(),
                 obrTime,
                 observations,
-                patientName,
-                null,
-                null,
-                "1.0.0",
-                null,
-                false);
+                patientName);
             return new AnalyzerParseResult(result, patientName, envelope);
         }
         finally

@@ -126,7 +126,7 @@ public sealed class BridgeConfigurationStore
             : [AnalyzerMachineProfile.FromLegacy(configuration.Connection)];
         return configuration with
         {
-            SchemaVersion = 2,
+            SchemaVersion = BridgeRuntimeConfiguration.CurrentSchemaVersion,
             MachineProfiles = profiles
         };
     }
@@ -158,7 +158,7 @@ public sealed class BridgeConfigurationStore
         _paths.EnsureCreated();
         var saved = configuration with
         {
-            SchemaVersion = 2,
+            SchemaVersion = BridgeRuntimeConfiguration.CurrentSchemaVersion,
             UpdatedAt = configuration.UpdatedAt == default ? DateTimeOffset.UtcNow : configuration.UpdatedAt
         };
         // The process id and GUID keep concurrent writers apart, and CreateNew fails rather than

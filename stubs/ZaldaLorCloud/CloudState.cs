@@ -202,7 +202,6 @@ public sealed class CloudState(Seed seed)
     public IResult Heartbeat(HttpRequest request, BridgeHeartbeatRequest heartbeat) =>
         WithDevice(request, enrollment =>
         {
-            enrollment.LastHeartbeat = heartbeat;
             Console.WriteLine($"heartbeat: Bridge {enrollment.Id}, {heartbeat.Machines.Count} machine(s), {heartbeat.PendingCount} pending");
             return Results.Json(new BridgeHeartbeatResponse(true, DateTimeOffset.UtcNow, 60));
         });
@@ -252,6 +251,5 @@ public sealed class CloudState(Seed seed)
         public long Revision { get; set; } = 1;
         public List<MachineBindingSnapshot> Bindings { get; } = [];
         public Dictionary<string, Guid> ResultIdByHash { get; } = new(StringComparer.Ordinal);
-        public BridgeHeartbeatRequest? LastHeartbeat { get; set; }
     }
 }
